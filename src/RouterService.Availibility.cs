@@ -139,10 +139,8 @@ namespace RouterServices
         {
             Task<List<ModelServices.Models.AvailabilityInfo>> getDateCollection = null;
             List<AvailabilityInfo> availableDateCollection = new List<AvailabilityInfo>();
-            // This checks six dates starting today. A Sunday is shifted to Monday, and after that
-            // businessDayFlag stops the date from advancing.
+            // This checks six dates starting today. A Sunday is shifted to Monday.
             DateTime startDate = DateTime.Today;
-            var businessDayFlag = false;
 
             try
             {
@@ -155,7 +153,6 @@ namespace RouterServices
                         if (startDate.DayOfWeek == DayOfWeek.Sunday)
                         {
                             startDate = startDate.AddDays(1);
-                            businessDayFlag = true;
                         }
 
                         using (HttpClient client = new HttpClient())
@@ -184,13 +181,7 @@ namespace RouterServices
                                 availableDateCollection.Add(resultOfToday);
                             }
 
-                            // Once a Sunday has been seen the date stays fixed, so the remaining
-                            // iterations query the same day again and can add that date more than
-                            // once.
-                            if (!businessDayFlag)
-                            {
-                                startDate = startDate.AddDays(1);
-                            }
+                            startDate = startDate.AddDays(1);
                         }
                     }
 

@@ -848,7 +848,7 @@ namespace RouterServices
                     // For created jobs, the returned number becomes the platform job number in
                     // place of the NPS number.
                     orderNumber = createJobResponse.data.jobNumber;
-                    Logger.Audit(orderNumber + " : Job created successfully : Response from Create Job Api " + createJobResponse);
+                    Logger.Audit(orderNumber + " : Job created successfully : Response from Create Job Api " + createJobContent);
                     // Post Invoice in Service Titan - End
                 }
                 else

@@ -1,4 +1,3 @@
-using ModelServices.ProductSync;
 using Newtonsoft.Json;
 using RouterServices.DataContext;
 using System.Net.Http;
