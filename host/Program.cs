@@ -1,0 +1,27 @@
+using System;
+using System.ServiceModel;
+using System.ServiceModel.Description;
+using System.Threading;
+
+namespace RouterServices.Host
+{
+    /// <summary>
+    /// Does IIS's part: opens RouterService from App.config and keeps it open until the process is stopped.
+    /// </summary>
+    public static class Program
+    {
+        public static void Main()
+        {
+            using (ServiceHost host = new ServiceHost(typeof(RouterService)))
+            {
+                host.Open();
+                foreach (ServiceEndpoint endpoint in host.Description.Endpoints)
+                {
+                    Console.WriteLine("RouterService listening at {0}", endpoint.Address);
+                }
+
+                Thread.Sleep(Timeout.Infinite);
+            }
+        }
+    }
+}
