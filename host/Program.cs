@@ -14,7 +14,7 @@ namespace RouterServices.Host
         {
             using (ServiceHost host = new ServiceHost(typeof(RouterService)))
             {
-                // As under IIS, where a binding without sessions gets a new service instance for each call.
+                // Mono keeps one service instance for a binding without sessions; WCF on .NET makes one for each call.
                 host.Description.Behaviors.Find<ServiceBehaviorAttribute>().InstanceContextMode = InstanceContextMode.PerCall;
                 host.Open();
                 foreach (ServiceEndpoint endpoint in host.Description.Endpoints)

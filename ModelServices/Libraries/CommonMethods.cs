@@ -79,17 +79,16 @@ namespace ModelServices.Libraries
         }
 
         /// <summary>
-        /// Posts the booking; its ExternalId carries the order number. Answers the response body.
+        /// Posts the booking of the order; answers the response body.
         /// </summary>
         public static string CreateServiceTitanBooking(CustomerInfo booking, string orderNumber, string apiKey)
         {
-            booking.ExternalId = orderNumber;
             return Request("bookings", apiKey, booking);
         }
 
         public static string GenerateUniqueueNumber()
         {
-            return DateTime.Now.ToString("yyMMdd") + Guid.NewGuid().ToString("N").Substring(0, 4).ToUpper();
+            return DateTime.Now.ToString("yyMMdd") + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpper();
         }
 
         public static string GetSkuName(string code)
