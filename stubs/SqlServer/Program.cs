@@ -134,23 +134,26 @@ sealed class Session(TcpClient client)
         int nameLength = message.U16();
         string name = nameLength == 0xFFFF ? (message.U16() == 10 ? "sp_executesql" : "?") : message.Chars(nameLength);
         message.U16();
-        List<object?> values = new();
+        string? statement = null;
         Dictionary<string, object?> parameters = new();
         while (!message.End)
         {
             string parameter = message.Chars(message.Byte());
             bool isDefault = (message.Byte() & 0x02) != 0;
             object? value = message.Value();
-            values.Add(value);
             if (parameter.Length > 0)
             {
                 parameters[parameter] = isDefault ? null : value;
+            }
+            else
+            {
+                statement ??= (string?)value;
             }
         }
 
         if (name == "sp_executesql")
         {
-            Execute((string)values[0]!, parameters, answer, proc: true);
+            Execute(statement!, parameters, answer, proc: true);
             return;
         }
 
