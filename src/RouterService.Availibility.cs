@@ -186,9 +186,8 @@ namespace RouterServices
                     }
 
                     DateTime previousDate = default(DateTime);
-                    // If no day was available, LastOrDefault is null and this throws. The catch
-                    // only logs, so null is then awaited and a NullReferenceException is thrown.
-                    DateTime availDate = availableDateCollection.LastOrDefault().RequestedDate;
+                    // If no day was available, the filling starts after the last checked day.
+                    DateTime availDate = availableDateCollection.LastOrDefault()?.RequestedDate ?? startDate.AddDays(-1);
                     // The total targets about 60 days. For example, with 4 found, the loop fills
                     // days 1 to 56 after the last one, skipping Sundays, and marks them all
                     // available without checking.
@@ -348,11 +347,11 @@ namespace RouterServices
                     {
                         foreach (Range range in data.ranges)
                         {
-                            // When a new date starts, the previous day is flushed. After a second
-                            // business unit's data, the flushed day can reappear as a duplicate.
+                            // When a new date starts, the previous day is flushed, unless the end
+                            // of an earlier entry already added it.
                             if (!range.date.Equals(daterange.RequestedDate))
                             {
-                                daterangeCollection.Add(daterange);
+                                if (!daterangeCollection.Contains(daterange)) { daterangeCollection.Add(daterange); }
 
                                 daterange = new AvailabilityInfo()
                                 {
@@ -377,9 +376,9 @@ namespace RouterServices
                             }
                         }
 
-                        // The last open day is added after each matching unit. With no matching
-                        // unit, the seeded first day is never added.
-                        daterangeCollection.Add(daterange);
+                        // The last open day is added after each matching entry, once. With no
+                        // matching unit, the seeded first day is never added.
+                        if (!daterangeCollection.Contains(daterange)) { daterangeCollection.Add(daterange); }
                     }
                 }
 

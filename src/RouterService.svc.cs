@@ -468,14 +468,13 @@ namespace RouterServices
             // throws.
             string zipCode = order.CoverageCode != null ? order.CoverageCode.Substring(0, 2) : string.Empty;
             int deductible = 0;
-            // Comments must not be null here. The amount is read as the three characters starting
-            // six past "DED", with dots removed. For example, "DED: $75.00" gives "75." then 75.
-            // Any parse failure falls back to 0.
-            if (order.Comments.Contains("DED"))
+            // The amount is read as the digits starting six past "DED", up to the cents. For
+            // example, "DED: $75.00" gives 75. Any parse failure falls back to 0.
+            if (order.Comments != null && order.Comments.Contains("DED"))
             {
                 try
                 {
-                    deductible = int.Parse(order.Comments.Substring(order.Comments.IndexOf("DED") + 6, 3).Replace(".", ""));
+                    deductible = int.Parse(new string(order.Comments.Substring(order.Comments.IndexOf("DED") + 6).TakeWhile(char.IsDigit).ToArray()));
                 }
                 catch (Exception)
                 {
@@ -707,7 +706,7 @@ namespace RouterServices
                     // An existing customer can come back with no country, so it defaults to "USA".
                     customerData.address.Country = string.IsNullOrEmpty(customerData.address.Country) ? "USA" : customerData.address.Country;
                     // The location is also looked up by name. If none is found, customerLocation
-                    // is null and the next line throws, which the generic catch logs.
+                    // is null and the next line throws, which the generic catch logs and passes on.
                     var customerLocation = CommonMethods.GetLocation(customerData.name, this.apiKey);
                     Location1 customerLocationData = new Location1()
                     {
@@ -738,8 +737,7 @@ namespace RouterServices
                     var createJobResponse = CommonMethods.CreateServiceTitanJob(jobDetail, this.apiKey);
                     string createJobContent = JsonConvert.SerializeObject(createJobResponse);
                     // Everything inside this block runs only when the job came back with a job
-                    // number. If it did not, the jobNumber read after the block throws or returns
-                    // null, and the job was not created.
+                    // number. If it did not, the job was not created and the order fails.
                     if (createJobResponse != null && createJobResponse.data != null && !string.IsNullOrEmpty(createJobResponse.data.jobNumber))
                     {
                         // Post Invoice in Service Titan - Start
@@ -844,6 +842,10 @@ namespace RouterServices
                         // Create Adjustment Invoice - End.
                         // Post the Payments - End.
                     }
+                    else
+                    {
+                        throw new DataException("Unable to retrieve the job number : Response from Create Job Api " + createJobContent);
+                    }
 
                     // For created jobs, the returned number becomes the platform job number in
                     // place of the NPS number.
@@ -872,10 +874,13 @@ namespace RouterServices
                         Logger.Error("Error in creating booking or job : WebException : " + respString, ex);
                     }
                 }
+
+                throw;
             }
             catch (Exception ex)
             {
                 Logger.Error("Error in creating booking or job: " + ex.Message, ex);
+                throw;
             }
 
             return new ResponseObject(default(Guid), orderNumber);

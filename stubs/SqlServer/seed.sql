@@ -1,10 +1,11 @@
 -- SQL Server stand-in: the rows RouterServices needs to start with.
 
 -- Garage (8EDDFB45-...) in 30301 goes to a new tenant (listed in NewTenentApiKey), in 30302 to a tenant
--- that is not listed; every other zip and product goes to eUC.
+-- that is not listed, in 30303 to a tenant with no open slot; every other zip and product goes to eUC.
 INSERT INTO ServiceTitanZipCodes (ZipCode, ApiKey, ProductRefId) VALUES
     (30301, 'newtenantkey', '8EDDFB45-DC09-4275-8A72-99D18472E9AC'),
-    (30302, 'oldtenantkey', '8EDDFB45-DC09-4275-8A72-99D18472E9AC');
+    (30302, 'oldtenantkey', '8EDDFB45-DC09-4275-8A72-99D18472E9AC'),
+    (30303, 'fulltenantkey', '8EDDFB45-DC09-4275-8A72-99D18472E9AC');
 
 INSERT INTO PublicHolidays (HolidayDate, HolidayName) VALUES
     ('2026-12-25 00:00:00', 'Christmas Day'),
