@@ -22,13 +22,13 @@ namespace RouterServices
         static Logger()
         {
             // Registered before XmlConfigurator.Configure so a config file can name AUDIT as a
-            // threshold; the value 50000 sits above log4net's Error (70000)? No: Error is 70000,
-            // so AUDIT ranks below Error and above Warn (60000 equals Warn).
-            Level ALevel = new Level(50000, "AUDIT");
-            LogManager.GetRepository().LevelMap.Add(ALevel);
+            // threshold. AUDIT (50000) ranks between log4net's Info (40000) and Warn (60000), and
+            // CMDTEXT ranks equal to Warn.
+            Level auditLevel = new Level(50000, "AUDIT");
+            LogManager.GetRepository().LevelMap.Add(auditLevel);
 
-            Level CMDLevel = new Level(60000, "CMDTEXT");
-            LogManager.GetRepository().LevelMap.Add(CMDLevel);
+            Level cmdTextLevel = new Level(60000, "CMDTEXT");
+            LogManager.GetRepository().LevelMap.Add(cmdTextLevel);
 
             XmlConfigurator.Configure();
             Log = log4net.LogManager.GetLogger(typeof(Logger));
@@ -79,8 +79,8 @@ namespace RouterServices
 
     public static class SecurityExtensions
     {
-        private static readonly Level authLevel = new Level(50000, "AUDIT");
-        private static readonly Level authLevel2 = new Level(60000, "CMDTEXT");
+        private static readonly Level auditLevel = new Level(50000, "AUDIT");
+        private static readonly Level cmdTextLevel = new Level(60000, "CMDTEXT");
         
         public static void Audit(this ILog log, string message)
         {
@@ -88,7 +88,7 @@ namespace RouterServices
             // that called into it as the location.
             log.Logger.Log(
                 MethodBase.GetCurrentMethod().DeclaringType,
-                authLevel, message, null);
+                auditLevel, message, null);
         }
 
         /// <summary>
@@ -100,7 +100,7 @@ namespace RouterServices
             string formattedMsg = string.Format(message, args);
             log.Logger.Log(
                 MethodBase.GetCurrentMethod().DeclaringType,
-                authLevel, formattedMsg, null);
+                auditLevel, formattedMsg, null);
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ namespace RouterServices
         {
             log.Logger.Log(
                 MethodBase.GetCurrentMethod().DeclaringType,
-                authLevel2, message, null);
+                cmdTextLevel, message, null);
         }
 
     }
