@@ -380,28 +380,28 @@ namespace RouterServices
                             // with no items.
                             foreach (var item in order.OrderItemInfo)
                             {
-                                using (var managerToAddItemCmd = new SqlCommand(saveOrderItemSQLStmt, connection, transaction))
+                                using (var saveOrderItemCmd = new SqlCommand(saveOrderItemSQLStmt, connection, transaction))
                                 {
-                                    managerToAddItemCmd.CommandType = CommandType.StoredProcedure;
+                                    saveOrderItemCmd.CommandType = CommandType.StoredProcedure;
                                     // Item IDs are generated here rather than by the database, one
                                     // new GUID per row.
-                                    managerToAddItemCmd.Parameters.Add("@OrderItemID", SqlDbType.UniqueIdentifier).Value = Guid.NewGuid();
-                                    managerToAddItemCmd.Parameters.Add("@OrderID", SqlDbType.UniqueIdentifier).Value = orderId;
-                                    managerToAddItemCmd.Parameters.Add("@ItemUnitTypeMaterialTypeSizeTypeID", SqlDbType.UniqueIdentifier).Value = item.ItemUnitTypeMaterialTypeSizeTypeID;
-                                    managerToAddItemCmd.Parameters.Add("@SpecialOfferID", SqlDbType.UniqueIdentifier).Value = item.SpecialOfferID;
-                                    managerToAddItemCmd.Parameters.Add("@Price", SqlDbType.Decimal).Value = item.Price;
-                                    managerToAddItemCmd.Parameters.Add("@Qty", SqlDbType.Int).Value = item.Qty;
-                                    managerToAddItemCmd.Parameters.Add("@OtherDescription", SqlDbType.VarChar, 255).Value = item.OtherDescription;
-                                    managerToAddItemCmd.Parameters.Add("@OrderItemTypeRefID", SqlDbType.UniqueIdentifier).Value = item.OrderItemTypeRefID;
-                                    managerToAddItemCmd.Parameters.Add("@TaxTypeRefID", SqlDbType.UniqueIdentifier).Value = item.TaxTypeRefID;
-                                    managerToAddItemCmd.Parameters.Add("@CurrentUser", SqlDbType.NVarChar, 20).Value = "RouterServices";
-                                    managerToAddItemCmd.Parameters.Add("@ItemMakeRefValue", SqlDbType.NVarChar, 50).Value = item.ItemMakeRefValue;
-                                    managerToAddItemCmd.Parameters.Add("@ItemModelRefValue", SqlDbType.NVarChar, 50).Value = item.ItemModelRefValue;
-                                    managerToAddItemCmd.Parameters.Add("@ItemSerialRefValue", SqlDbType.NVarChar, 50).Value = item.ItemSerialRefValue;
-                                    managerToAddItemCmd.Parameters.Add("@ServiceTitan", SqlDbType.Bit).Value = isServiceTitanOrder;
+                                    saveOrderItemCmd.Parameters.Add("@OrderItemID", SqlDbType.UniqueIdentifier).Value = Guid.NewGuid();
+                                    saveOrderItemCmd.Parameters.Add("@OrderID", SqlDbType.UniqueIdentifier).Value = orderId;
+                                    saveOrderItemCmd.Parameters.Add("@ItemUnitTypeMaterialTypeSizeTypeID", SqlDbType.UniqueIdentifier).Value = item.ItemUnitTypeMaterialTypeSizeTypeID;
+                                    saveOrderItemCmd.Parameters.Add("@SpecialOfferID", SqlDbType.UniqueIdentifier).Value = item.SpecialOfferID;
+                                    saveOrderItemCmd.Parameters.Add("@Price", SqlDbType.Decimal).Value = item.Price;
+                                    saveOrderItemCmd.Parameters.Add("@Qty", SqlDbType.Int).Value = item.Qty;
+                                    saveOrderItemCmd.Parameters.Add("@OtherDescription", SqlDbType.VarChar, 255).Value = item.OtherDescription;
+                                    saveOrderItemCmd.Parameters.Add("@OrderItemTypeRefID", SqlDbType.UniqueIdentifier).Value = item.OrderItemTypeRefID;
+                                    saveOrderItemCmd.Parameters.Add("@TaxTypeRefID", SqlDbType.UniqueIdentifier).Value = item.TaxTypeRefID;
+                                    saveOrderItemCmd.Parameters.Add("@CurrentUser", SqlDbType.NVarChar, 20).Value = "RouterServices";
+                                    saveOrderItemCmd.Parameters.Add("@ItemMakeRefValue", SqlDbType.NVarChar, 50).Value = item.ItemMakeRefValue;
+                                    saveOrderItemCmd.Parameters.Add("@ItemModelRefValue", SqlDbType.NVarChar, 50).Value = item.ItemModelRefValue;
+                                    saveOrderItemCmd.Parameters.Add("@ItemSerialRefValue", SqlDbType.NVarChar, 50).Value = item.ItemSerialRefValue;
+                                    saveOrderItemCmd.Parameters.Add("@ServiceTitan", SqlDbType.Bit).Value = isServiceTitanOrder;
 
-                                    managerToAddItemCmd.CommandText = saveOrderItemSQLStmt;
-                                    managerToAddItemCmd.ExecuteNonQuery();
+                                    saveOrderItemCmd.CommandText = saveOrderItemSQLStmt;
+                                    saveOrderItemCmd.ExecuteNonQuery();
                                 }
                             }
 
@@ -442,12 +442,12 @@ namespace RouterServices
 
             // apiKey must already have been set by IsServiceTitanUser. The check is a substring
             // test against the configured list, so an empty apiKey always matches.
-            var newTenen = ConfigurationManager.AppSettings["NewTenentApiKey"].ToString().Contains(this.apiKey);
+            var isNewTenant = ConfigurationManager.AppSettings["NewTenentApiKey"].ToString().Contains(this.apiKey);
 
-            string orderType = JsonConvert.SerializeObject(order);
+            string orderText = JsonConvert.SerializeObject(order);
             string payLoadTitle = string.Empty;
             string payLoad = string.Empty;
-            string orderId = string.Empty;
+            string itemDetails = string.Empty;
             string orderNumber = string.Empty;
             int itemNumber = 0;
             string notes = string.Empty;
@@ -462,11 +462,11 @@ namespace RouterServices
             var productBusinessUnit = CommonMethods.GetBusinessUnit(order.ProductRefId.ToString(), this.apiKey);
             // The first campaign whose name contains "NPS" is used. It can be null, and only the
             // job path below reads it.
-            var surveyCampaign = CommonMethods.GetCampaign(this.apiKey).Where(c => c.name.Contains("NPS")).FirstOrDefault();
+            var npsCampaign = CommonMethods.GetCampaign(this.apiKey).Where(c => c.name.Contains("NPS")).FirstOrDefault();
             // The first two characters of CoverageCode are used as a product code for SKU and
             // job-type names, for example "PT1234" gives "PT". A code shorter than two characters
             // throws.
-            string zipCode = order.CoverageCode != null ? order.CoverageCode.Substring(0, 2) : string.Empty;
+            string productCode = order.CoverageCode != null ? order.CoverageCode.Substring(0, 2) : string.Empty;
             int deductible = 0;
             // The amount is read as the digits starting six past "DED", up to the cents. For
             // example, "DED: $75.00" gives 75. Any parse failure falls back to 0.
@@ -501,27 +501,27 @@ namespace RouterServices
 
             payLoad += notes;
 
-            // orderId is reused as a per-item text block, so only the last item's make, model and
+            // itemDetails is overwritten for each item, so only the last item's make, model and
             // serial remain once the loop ends.
             foreach (var item in order.OrderItemInfo)
             {
                 itemNumber++;
                 orderAmount += item.Price;
-                orderId = "ItemMake : " + item.ItemMakeRefValue + " \r\n ItemModel : " + item.ItemModelRefValue + " \r\n ItemSerial :  " + item.ItemSerialRefValue
+                itemDetails = "ItemMake : " + item.ItemMakeRefValue + " \r\n ItemModel : " + item.ItemModelRefValue + " \r\n ItemSerial :  " + item.ItemSerialRefValue
                     + " \r\n CoverageCode : " + order.CoverageCode + " \r\n ProcessId : " + order.ProcessId + " \r\n ";
                 itemUnitTypeMaterialTypeSizeTypeIDs += "," + item.ItemUnitTypeMaterialTypeSizeTypeID;
                 if (isNPSOrder)
                 {
                     payLoad = payLoad + "\r\n" + itemNumber + ")" + ". " + "OrderItem" + " \r\n NPS Appointment Date : "
                         + order.AppointmentDate + " \r\n Item Description : " + item.OtherDescription + " \r\n Item Price : " + item.Price + " \r\n Customer Note : "
-                        + order.Comments + " \r\n " + orderId;
+                        + order.Comments + " \r\n " + itemDetails;
 
                     // This item is for Posting - Start
                     accessFees.Add(new Item()
                     {
                         id = null,
                         description = item.OtherDescription,
-                        skuName = CommonMethods.GetSkuName(zipCode),
+                        skuName = CommonMethods.GetSkuName(productCode),
                         quantity = item.Qty,
                         unitPrice = item.Price,
                         cost = int.Parse(item.BasePrice.ToString()),
@@ -540,7 +540,7 @@ namespace RouterServices
                     {
                         id = null,
                         description = item.OtherDescription,
-                        skuName = CommonMethods.GetSkuName(zipCode),
+                        skuName = CommonMethods.GetSkuName(productCode),
                         quantity = item.Qty,
                         unitPrice = decimal.Zero,
                         cost = 0,
@@ -557,9 +557,9 @@ namespace RouterServices
                     {
                         id = null,
                         description = item.OtherDescription,
-                        skuName = deductible > 0 && zipCode.Contains("PT") ? "Warranty-NPS-Deductible-PT" : CommonMethods.GetSkuName(zipCode),
+                        skuName = deductible > 0 && productCode.Contains("PT") ? "Warranty-NPS-Deductible-PT" : CommonMethods.GetSkuName(productCode),
                         quantity = item.Qty,
-                        unitPrice = deductible > 0 && zipCode.Contains("PT") ? deductible : 0,
+                        unitPrice = deductible > 0 && productCode.Contains("PT") ? deductible : 0,
                         cost = 0,
                         itemGroupName = string.Empty,
                         itemGroupRootId = 0,
@@ -583,7 +583,7 @@ namespace RouterServices
             // not multiplied by quantity.
             payLoad += order.IsPayable ? "Order Total Amount : 0.0" : "Order Total Amount : " + orderAmount;
 
-            Logger.Audit(orderNumber, source, $"orderType: {payLoadTitle} - {orderType}");
+            Logger.Audit(orderNumber, source, $"orderType: {payLoadTitle} - {orderText}");
 
             List<ModelServices.Models.Contact> contacts = new List<ModelServices.Models.Contact>();
 
@@ -657,7 +657,7 @@ namespace RouterServices
                 // A job with invoice and payment is created only for NPS orders, with the
                 // CreateJobInServiceTitan switch on and an API key in the new-tenant list. Every
                 // other order becomes a booking.
-                if (isNPSOrder && this.createJobInServiceTitan && newTenen)
+                if (isNPSOrder && this.createJobInServiceTitan && isNewTenant)
                 {
                     var location = new Location1()
                         {
@@ -726,7 +726,7 @@ namespace RouterServices
                     var jobDetail = new CreateJobRequestModel()
                     {
                         businessUnit = productBusinessUnit.name,
-                        campaign = surveyCampaign.name, jobType = "NPS-" + zipCode,
+                        campaign = npsCampaign.name, jobType = "NPS-" + productCode,
                         location = customerLocationData,
                         start = (order.AppointmentDate != null ? order.AppointmentDate.ToString() : new DateTime(1970, 1, 1).ToString()),
                         end = order.AppointmentDate.ToString(), customer = customerData,
