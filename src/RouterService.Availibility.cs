@@ -172,20 +172,20 @@ namespace RouterServices
 
                             if (availiblityResponse.Result.data.ToArray().Where(a => a.ranges.Select(r => r.availability).FirstOrDefault()).FirstOrDefault() != null)
                             {
-                                AvailabilityInfo resultOfToday = new AvailabilityInfo()
+                                AvailabilityInfo resultOfStartDate = new AvailabilityInfo()
                                 {
                                     IsAvailable = true,
                                     RequestedDate = startDate
                                 };
 
-                                availableDateCollection.Add(resultOfToday);
+                                availableDateCollection.Add(resultOfStartDate);
                             }
 
                             startDate = startDate.AddDays(1);
                         }
                     }
 
-                    DateTime previousDate = default(DateTime);
+                    DateTime nextDate = default(DateTime);
                     // If no day was available, the filling starts after the last checked day.
                     DateTime availDate = availableDateCollection.LastOrDefault()?.RequestedDate ?? startDate.AddDays(-1);
                     // The total targets about 60 days. For example, with 4 found, the loop fills
@@ -195,13 +195,13 @@ namespace RouterServices
 
                     for (int i = 1; i < remainingDaysCount; i++)
                     {
-                        previousDate = availDate.AddDays(i);
-                        if (previousDate.DayOfWeek != DayOfWeek.Sunday)
+                        nextDate = availDate.AddDays(i);
+                        if (nextDate.DayOfWeek != DayOfWeek.Sunday)
                         {
                             AvailabilityInfo resultOfCurrentDate = new AvailabilityInfo()
                             {
                                 IsAvailable = true,
-                                RequestedDate = previousDate
+                                RequestedDate = nextDate
                             };
 
                             availableDateCollection.Add(resultOfCurrentDate);
@@ -256,7 +256,7 @@ namespace RouterServices
         public IList<AvailabilityInfo> GetCapacityByZipCode(string productType, DateTime startDate, DateTime endDate, string zipCode)
         {
             Datum[] dataCollection;
-            var businessDayFlag = true;
+            var isBlockedDay = true;
             List<AvailabilityInfo> daterangeCollection = new List<AvailabilityInfo>();
             // The range is capped at 30 days from the start, and the start may be at most one day
             // before today. Both checks come before the zip check, so a null zip code is reached
@@ -334,11 +334,10 @@ namespace RouterServices
                 };
 
                 // A day can be marked available only if it is not Sunday, not a holiday and
-                // strictly later than now, so today never qualifies. businessDayFlag set to true
-                // means "blocked".
+                // strictly later than now, so today never qualifies.
                 if (!daterange.RequestedDate.DayOfWeek.Equals(DayOfWeek.Sunday) && daterange.RequestedDate > DateTime.Now && !holidays.Contains(daterange.RequestedDate))
                 {
-                    businessDayFlag = false;
+                    isBlockedDay = false;
                 }
 
                 foreach (Datum data in dataCollection)
@@ -360,17 +359,17 @@ namespace RouterServices
                                     TimeSlots = new List<TimeSlotInfo>()
                                 };
 
-                                businessDayFlag = true;
+                                isBlockedDay = true;
 
                                 if (!daterange.RequestedDate.DayOfWeek.Equals(DayOfWeek.Sunday) && daterange.RequestedDate > DateTime.Now && !holidays.Contains(daterange.RequestedDate))
                                 {
-                                    businessDayFlag = false;
+                                    isBlockedDay = false;
                                 }
                             }
 
                             daterange.TimeSlots.Add(new TimeSlotInfo() { StartTime = range.from + ":00", EndTime = range.to + ":00" });
 
-                            if (range.availability && !businessDayFlag)
+                            if (range.availability && !isBlockedDay)
                             {
                                 daterange.IsAvailable = true;
                             }
