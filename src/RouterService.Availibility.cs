@@ -308,8 +308,8 @@ namespace RouterServices
                 string availibilityApi = ConfigurationManager.AppSettings["StAvailibilityApi"];
                 availibilityApi = availibilityApi + "filter.dateTime=" + startDate.ToString("yyyy-MM-dd");
                 availibilityApi = availibilityApi + "&filter.endDateTime=" + endDate.ToString("yyyy-MM-dd");
-                availibilityApi = availibilityApi + "&filter.businessUnitId=" + productBusinessUnit.id.ToString();
-                availibilityApi = availibilityApi + "&serviceTitanApiKey=" + this.apiKey.ToString();
+                availibilityApi = availibilityApi + "&filter.businessUnitId=" + productBusinessUnit.id;
+                availibilityApi = availibilityApi + "&serviceTitanApiKey=" + this.apiKey;
 
                 using (HttpClient client = new HttpClient())
                 {
@@ -415,10 +415,10 @@ namespace RouterServices
                 // The query names the database explicitly, so it ignores the connection string's
                 // default catalog.
                 string commandText = "SELECT [HolidayDate],[HolidayName]  FROM [ServiceTitanConfig].[dbo].[PublicHolidays]";
-                using (SqlCommand Cmd = new SqlCommand(commandText, connection))
+                using (SqlCommand cmd = new SqlCommand(commandText, connection))
                 {
                     connection.Open();
-                    SqlDataReader reader = Cmd.ExecuteReader();
+                    SqlDataReader reader = cmd.ExecuteReader();
 
                     while (reader.Read())
                     {

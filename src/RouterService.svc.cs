@@ -101,9 +101,9 @@ namespace RouterServices
             jalbeTraConnectionString = ConfigurationManager.ConnectionStrings["jalbeTraDatabase"].ToString();
             // Each switch is on unless its setting is exactly "OFF" in any letter case. An empty
             // value or a typo such as "OF" therefore leaves the feature enabled.
-            serviceTitanSwitch = ConfigurationManager.AppSettings["ServiceTitanSwitch"].ToString().ToUpper() == "OFF" ? false : true;
-            emailNotificationSwitch = ConfigurationManager.AppSettings["EmailNotificationSwitch"].ToString().ToUpper() == "OFF" ? false : true;
-            createJobInServiceTitan = ConfigurationManager.AppSettings["CreateJobInServiceTitan"].ToString().ToUpper() == "OFF" ? false : true;
+            serviceTitanSwitch = ConfigurationManager.AppSettings["ServiceTitanSwitch"].ToString().ToUpper() != "OFF";
+            emailNotificationSwitch = ConfigurationManager.AppSettings["EmailNotificationSwitch"].ToString().ToUpper() != "OFF";
+            createJobInServiceTitan = ConfigurationManager.AppSettings["CreateJobInServiceTitan"].ToString().ToUpper() != "OFF";
         }
 
         /// <summary>
@@ -247,12 +247,12 @@ namespace RouterServices
             {
                 string commandText = "Select ZipCode,ApiKey,ProductRefId From ServiceTitanZipCodes Where ZipCode = @ZipCode And ProductRefId = @ProductRefId";
                 Logger.CmdText(zipCode, source, commandText);
-                using (SqlCommand Cmd = new SqlCommand(commandText, connection))
+                using (SqlCommand cmd = new SqlCommand(commandText, connection))
                 {
-                    Cmd.Parameters.AddWithValue("@ZipCode", (object)zipCode ?? DBNull.Value);
-                    Cmd.Parameters.AddWithValue("@ProductRefId", (object)productRefId ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@ZipCode", (object)zipCode ?? DBNull.Value);
+                    cmd.Parameters.AddWithValue("@ProductRefId", (object)productRefId ?? DBNull.Value);
                     connection.Open();
-                    SqlDataReader reader = Cmd.ExecuteReader();
+                    SqlDataReader reader = cmd.ExecuteReader();
 
                     // Only the first matching row is read. Because the fields are instance members
                     // and are never reset, a miss leaves values from an earlier lookup on the same
@@ -271,7 +271,7 @@ namespace RouterServices
                     // A stored zip code that is not purely numeric makes int.Parse throw, and the
                     // caller's catch then handles the failure. "00000" parses to 0 and counts as
                     // not matched.
-                    if (!string.IsNullOrEmpty(this.stZipCode) && int.Parse(this.stZipCode.ToString()) > 0) { result = true; }
+                    if (!string.IsNullOrEmpty(this.stZipCode) && int.Parse(this.stZipCode) > 0) { result = true; }
                 }
             }
 
@@ -426,7 +426,7 @@ namespace RouterServices
 
             // orderNumber is the value SaveOrder returned, not the partner's number, even for NPS
             // orders.
-            return new ResponseObject(orderId, orderNumber.ToString());
+            return new ResponseObject(orderId, orderNumber);
         }
 
         /// <summary>
@@ -524,7 +524,7 @@ namespace RouterServices
                         skuName = CommonMethods.GetSkuName(productCode),
                         quantity = item.Qty,
                         unitPrice = item.Price,
-                        cost = int.Parse(item.BasePrice.ToString()),
+                        cost = item.BasePrice,
                         itemGroupName = string.Empty,
                         itemGroupRootId = 0,
                         signature = string.Empty,
@@ -618,8 +618,6 @@ namespace RouterServices
                 Memo = "Ext : " + order.CellExt,
             });
 
-            List<ModelServices.Models.Contact> customerContact = contacts;
-
             // Single quotes are stripped from the summary. The same text is also written to the
             // ledger table below.
             payLoad = payLoad.Contains("'") ? payLoad.Replace("'", string.Empty) : payLoad;
@@ -648,7 +646,7 @@ namespace RouterServices
                 Start = order.AppointmentDate != null ? order.AppointmentDate.ToString() : new DateTime(1970, 1, 1).ToString(),
                 IsSendConfirmationEmail = true,
                 ExternalId = orderNumber,
-                Contacts = customerContact,
+                Contacts = contacts,
                 Address = customerAddress
             };
 
@@ -661,14 +659,14 @@ namespace RouterServices
                 {
                     var location = new Location1()
                         {
-                            address = customerAddress, contacts = customerContact,
+                            address = customerAddress, contacts = contacts,
                             name = order.FirstName + " " + order.LastName
                         };
                     List<Location1> locations = new List<Location1> { location };
                     CreateCustomer c = new CreateCustomer()
                         {
                             address = customerAddress,
-                            name = order.FirstName + " " + order.LastName, contacts = customerContact,
+                            name = order.FirstName + " " + order.LastName, contacts = contacts,
                             locations = locations
                         };
                     // The customer lookup is by full name only, so two different customers with
@@ -686,7 +684,7 @@ namespace RouterServices
                                 contacts = customer.contacts, email = customer.email,
                                 doNotMail = customer.doNotMail, doNotService = customer.doNotService,
                                 hasActiveMembership = customer.hasActiveMembership,
-                                id = customer.id != null ? (int)customer.id : 0,
+                                id = customer.id ?? 0,
                                 memberships = customer.memberships, name = customer.name,
                                 type = customer.type
                             }
@@ -719,7 +717,7 @@ namespace RouterServices
                             Unit = customerLocation.address.unit, Zip = customerLocation.address.zip
                         },
                         contacts = createCustomerResponse.data.contacts,
-                        id = customerLocation.id != null ? (int)customerLocation.id : 0,
+                        id = customerLocation.id ?? 0,
                         name = customerLocation.name
                     };
 
@@ -756,20 +754,20 @@ namespace RouterServices
 
                             Logger.CmdText(createJobResponse.data.jobNumber, source, createLedgerSQLStmt);
 
-                            using (var Cmd = new SqlCommand(createLedgerSQLStmt, svcTConnection))
+                            using (var cmd = new SqlCommand(createLedgerSQLStmt, svcTConnection))
                             {
                                 if (svcTConnection.State == ConnectionState.Closed) { svcTConnection.Open(); }
-                                Cmd.CommandType = System.Data.CommandType.Text;
-                                Cmd.Parameters.AddWithValue("@NPSOrderNumber", (object)orderNumber ?? string.Empty);
-                                Cmd.Parameters.AddWithValue("@ServiceTitanJobNumber", createJobResponse.data.jobNumber);
-                                Cmd.Parameters.AddWithValue("@ProcessId", (object)order.ProcessId ?? string.Empty);
-                                Cmd.Parameters.AddWithValue("@AppointmentDate", order.AppointmentDate.ToString());
-                                Cmd.Parameters.AddWithValue("@CurrentBalance", orderAmount.ToString());
-                                Cmd.Parameters.AddWithValue("@CoverageCode", (object)order.CoverageCode ?? string.Empty);
-                                Cmd.Parameters.AddWithValue("@CurrentUser", (object)order.CurrentUser ?? string.Empty);
-                                Cmd.Parameters.AddWithValue("@WorkOrderNotes", payLoad);
-                                Cmd.Parameters.AddWithValue("@ItemUnitTypeMaterialTypeSizeTypeID", itemUnitTypeMaterialTypeSizeTypeIDs);
-                                Cmd.ExecuteNonQuery();
+                                cmd.CommandType = CommandType.Text;
+                                cmd.Parameters.AddWithValue("@NPSOrderNumber", (object)orderNumber ?? string.Empty);
+                                cmd.Parameters.AddWithValue("@ServiceTitanJobNumber", createJobResponse.data.jobNumber);
+                                cmd.Parameters.AddWithValue("@ProcessId", (object)order.ProcessId ?? string.Empty);
+                                cmd.Parameters.AddWithValue("@AppointmentDate", order.AppointmentDate.ToString());
+                                cmd.Parameters.AddWithValue("@CurrentBalance", orderAmount.ToString());
+                                cmd.Parameters.AddWithValue("@CoverageCode", (object)order.CoverageCode ?? string.Empty);
+                                cmd.Parameters.AddWithValue("@CurrentUser", (object)order.CurrentUser ?? string.Empty);
+                                cmd.Parameters.AddWithValue("@WorkOrderNotes", payLoad);
+                                cmd.Parameters.AddWithValue("@ItemUnitTypeMaterialTypeSizeTypeID", itemUnitTypeMaterialTypeSizeTypeIDs);
+                                cmd.ExecuteNonQuery();
                             }
                         }
 
@@ -792,7 +790,7 @@ namespace RouterServices
                         // Post the Payments - Start.
                         InvoiceModel createInvoice = new InvoiceModel()
                         {
-                            adjustmentToId = createJobResponse.data.invoice.id != null ? (int)createJobResponse.data.invoice.id : 0,
+                            adjustmentToId = createJobResponse.data.invoice.id ?? 0,
                             number = createJobResponse.data.jobNumber + "-1",
                             invoicedOn = order.AppointmentDate.ToString(),
                             tax = new List<int> { 0 },
@@ -804,8 +802,6 @@ namespace RouterServices
                             royaltyMemo = string.Empty,
                             royaltySentOn = string.Empty
                         };
-
-                        string adjustmentInvoice = JsonConvert.SerializeObject(createInvoice);
 
                         // Create Adjustment Invoice - Start.
                         var serviceTitanCreateInvoiceResponse = CommonMethods.CreateAdjustmentInvoiceInServiceTitan(createInvoice, this.apiKey);
