@@ -415,10 +415,10 @@ namespace RouterServices
                 // The query names the database explicitly, so it ignores the connection string's
                 // default catalog.
                 string commandText = "SELECT [HolidayDate],[HolidayName]  FROM [ServiceTitanConfig].[dbo].[PublicHolidays]";
-                using (SqlCommand cmd = new SqlCommand(commandText, connection))
+                using (SqlCommand Cmd = new SqlCommand(commandText, connection))
                 {
                     connection.Open();
-                    SqlDataReader reader = cmd.ExecuteReader();
+                    SqlDataReader reader = Cmd.ExecuteReader();
 
                     while (reader.Read())
                     {

@@ -247,12 +247,12 @@ namespace RouterServices
             {
                 string commandText = "Select ZipCode,ApiKey,ProductRefId From ServiceTitanZipCodes Where ZipCode = @ZipCode And ProductRefId = @ProductRefId";
                 Logger.CmdText(zipCode, source, commandText);
-                using (SqlCommand cmd = new SqlCommand(commandText, connection))
+                using (SqlCommand Cmd = new SqlCommand(commandText, connection))
                 {
-                    cmd.Parameters.AddWithValue("@ZipCode", (object)zipCode ?? DBNull.Value);
-                    cmd.Parameters.AddWithValue("@ProductRefId", (object)productRefId ?? DBNull.Value);
+                    Cmd.Parameters.AddWithValue("@ZipCode", (object)zipCode ?? DBNull.Value);
+                    Cmd.Parameters.AddWithValue("@ProductRefId", (object)productRefId ?? DBNull.Value);
                     connection.Open();
-                    SqlDataReader reader = cmd.ExecuteReader();
+                    SqlDataReader reader = Cmd.ExecuteReader();
 
                     // Only the first matching row is read. Because the fields are instance members
                     // and are never reset, a miss leaves values from an earlier lookup on the same
@@ -754,20 +754,20 @@ namespace RouterServices
 
                             Logger.CmdText(createJobResponse.data.jobNumber, source, createLedgerSQLStmt);
 
-                            using (var cmd = new SqlCommand(createLedgerSQLStmt, svcTConnection))
+                            using (var Cmd = new SqlCommand(createLedgerSQLStmt, svcTConnection))
                             {
                                 if (svcTConnection.State == ConnectionState.Closed) { svcTConnection.Open(); }
-                                cmd.CommandType = CommandType.Text;
-                                cmd.Parameters.AddWithValue("@NPSOrderNumber", (object)orderNumber ?? string.Empty);
-                                cmd.Parameters.AddWithValue("@ServiceTitanJobNumber", createJobResponse.data.jobNumber);
-                                cmd.Parameters.AddWithValue("@ProcessId", (object)order.ProcessId ?? string.Empty);
-                                cmd.Parameters.AddWithValue("@AppointmentDate", order.AppointmentDate.ToString());
-                                cmd.Parameters.AddWithValue("@CurrentBalance", orderAmount.ToString());
-                                cmd.Parameters.AddWithValue("@CoverageCode", (object)order.CoverageCode ?? string.Empty);
-                                cmd.Parameters.AddWithValue("@CurrentUser", (object)order.CurrentUser ?? string.Empty);
-                                cmd.Parameters.AddWithValue("@WorkOrderNotes", payLoad);
-                                cmd.Parameters.AddWithValue("@ItemUnitTypeMaterialTypeSizeTypeID", itemUnitTypeMaterialTypeSizeTypeIDs);
-                                cmd.ExecuteNonQuery();
+                                Cmd.CommandType = CommandType.Text;
+                                Cmd.Parameters.AddWithValue("@NPSOrderNumber", (object)orderNumber ?? string.Empty);
+                                Cmd.Parameters.AddWithValue("@ServiceTitanJobNumber", createJobResponse.data.jobNumber);
+                                Cmd.Parameters.AddWithValue("@ProcessId", (object)order.ProcessId ?? string.Empty);
+                                Cmd.Parameters.AddWithValue("@AppointmentDate", order.AppointmentDate.ToString());
+                                Cmd.Parameters.AddWithValue("@CurrentBalance", orderAmount.ToString());
+                                Cmd.Parameters.AddWithValue("@CoverageCode", (object)order.CoverageCode ?? string.Empty);
+                                Cmd.Parameters.AddWithValue("@CurrentUser", (object)order.CurrentUser ?? string.Empty);
+                                Cmd.Parameters.AddWithValue("@WorkOrderNotes", payLoad);
+                                Cmd.Parameters.AddWithValue("@ItemUnitTypeMaterialTypeSizeTypeID", itemUnitTypeMaterialTypeSizeTypeIDs);
+                                Cmd.ExecuteNonQuery();
                             }
                         }
 
